@@ -5,6 +5,9 @@ using System.Threading;
 using System.Diagnostics;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Data;
+using System.Windows.Media;
+using System.Windows.Media.Imaging;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using System.IO.Compression;
@@ -56,4 +59,43 @@ namespace QuietZip
     /// </summary>
     public sealed class ArchiveEntry { public string Name {get;set;} public long Size {get;set;} public bool Folder {get;set;} public string Kind {get{ return Folder?"文件夹":Path.GetExtension(Name).TrimStart('.').ToUpperInvariant();}} public string SizeText {get{return Folder?"—":ArchiveEngine.Pretty(Size);}} }
     public sealed class EngineException:Exception { public EngineException(string message):base(message){} }
+    public static class ArchiveEngine {
+        public static string Pretty(long size) { double v=size; int i=0; for (;v>=1024 && i<4;i++) v/=1024; return v.ToString("0.#")+" "+new[]{"B","KB","MB","GB","TB"}[i]; }
+        static ZipArchive Open(string archive) { try { return ZipFile.OpenRead(archive); } catch(InvalidDataException) { throw new EngineException("不是有效的压缩包："+Path.GetFileName(archive)); } }
+        public static ArchiveEntry[] List(string archive) { using (var z=Open(archive)) return z.Entries.Select(e=>new ArchiveEntry{Name=e.FullName,Size=e.Length,Folder=e.FullName.EndsWith("/")}).ToArray(); }
+        public static void Compress(string[] paths, string archive) { if (paths.Length==0) throw new EngineException("没有要压缩的文件。");
+            using (var z=new ZipArchive(File.Create(archive),ZipArchiveMode.Create)) foreach (var p in paths) foreach (var f in Directory.Exists(p)?Directory.GetFiles(p,"*",SearchOption.AllDirectories):new[]{p}) z.CreateEntryFromFile(f,Path.GetRelativePath(Directory.GetParent(p).FullName,f).Replace('\\','/')); }
+        public static void Extract(string archive, string folder) { using (var z=Open(archive)) z.ExtractToDirectory(folder,true); }
+    }
+    public static class SelfTests {
+        public static int Run(string folder) {
+            Directory.CreateDirectory(folder+"/docs/b"); Directory.SetCurrentDirectory(folder); string[] names={"a.txt","docs/b/c.bin"}; File.WriteAllText(names[0],"你好，世界"); File.WriteAllBytes(names[1],new byte[5000]);
+            ArchiveEngine.Compress(new[]{names[0],"docs"},"test.zip"); var list=ArchiveEngine.List("test.zip"); ArchiveEngine.Extract("test.zip","out");
+            for (int i=0;i<2;i++) if (list.Length!=2 || list[i].Name!=names[i] || list[i].Size!=new FileInfo(names[i]).Length || !File.ReadAllBytes("out/"+names[i]).SequenceEqual(File.ReadAllBytes(names[i]))) throw new EngineException("自检失败："+names[i]);
+            return 0;
+        }
+    }
+    public sealed class MainController {
+        public Window Window {get;}
+        ListView list=new ListView(); TextBlock status=new TextBlock(); string[] archives;
+        public MainController() {
+            var view=new GridView(); list.View=view; string[] columns={"名称","Name","类型","Kind","大小","SizeText"};
+            for (int i=0;i<6;i+=2) view.Columns.Add(new GridViewColumn{Header=columns[i],DisplayMemberBinding=new Binding(columns[i+1])});
+            var bar=new StackPanel{Orientation=Orientation.Horizontal,Children={Tool("添加…",()=>{ var d=new OpenFileDialog{Multiselect=true}; if (d.ShowDialog()==true) Add(d.FileNames); }),
+                Tool("打开压缩包…",()=>{ var d=new OpenFileDialog{Filter="*.zip|*.zip"}; if (d.ShowDialog()==true) LoadShell(false,d.FileNames); }),Tool("开始…",Start)}};
+            DockPanel.SetDock(bar,Dock.Top); DockPanel.SetDock(status,Dock.Bottom); Window=new Window{Title="轻简压缩",Width=640,Height=420,Content=new DockPanel{Children={bar,status,list}}};
+        }
+        Button Tool(string text, Action click) { var b=new Button{Content=text}; b.Click+=(s,e)=>{ try { click(); } catch(Exception ex) { status.Text=ex.Message; } }; return b; }
+        public void Add(string[] paths) { if (archives!=null) LoadShell(true,paths); else foreach (var p in paths) list.Items.Add(new ArchiveEntry{Name=p,Folder=Directory.Exists(p),Size=File.Exists(p)?new FileInfo(p).Length:0}); }
+        public void LoadShell(bool compress, string[] paths) { archives=null; list.Items.Clear(); if (compress) Add(paths); else { foreach (var e in paths.SelectMany(ArchiveEngine.List)) list.Items.Add(e); archives=paths; } }
+        void Start() { var save=new SaveFileDialog{Filter="*.zip|*.zip"}; var open=new OpenFolderDialog(); if (archives==null?save.ShowDialog()==true:open.ShowDialog()==true) Run(archives==null?save.FileName:open.FolderName); }
+        void Run(string target) { if (archives==null) ArchiveEngine.Compress(list.Items.Cast<ArchiveEntry>().Select(e=>e.Name).ToArray(),target); else foreach (var a in archives) ArchiveEngine.Extract(a,target); status.Text="已完成："+target; }
+        public void IntegrationTest(string target, string report) { var result="OK"; try { Run(target); } catch(Exception ex) { result=ex.Message; } File.WriteAllText(report,result); Window.Close(); }
+        public void CloseTest(string report) { var timer=Stopwatch.StartNew(); Window.Close(); File.WriteAllText(report,timer.ElapsedMilliseconds.ToString()); }
+        public void Render(string file, bool large) {
+            var content=(UIElement)Window.Content; var size=new Size(Window.Width,Window.Height); int scale=large?2:1; content.Measure(size); content.Arrange(new Rect(size));
+            var bitmap=new RenderTargetBitmap((int)size.Width*scale,(int)size.Height*scale,96*scale,96*scale,PixelFormats.Pbgra32); bitmap.Render(content);
+            var png=new PngBitmapEncoder(); png.Frames.Add(BitmapFrame.Create(bitmap)); using (var stream=File.Create(file)) png.Save(stream);
+        }
+    }
 }
