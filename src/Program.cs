@@ -88,7 +88,7 @@ namespace QuietZip
         Button Tool(string text, Action click) { var b=new Button{Content=text}; b.Click+=(s,e)=>{ try { click(); } catch(Exception ex) { status.Text=ex.Message; } }; return b; }
         public void Add(string[] paths) { if (archives!=null) LoadShell(true,paths); else foreach (var p in paths) list.Items.Add(new ArchiveEntry{Name=p,Folder=Directory.Exists(p),Size=File.Exists(p)?new FileInfo(p).Length:0}); }
         public void LoadShell(bool compress, string[] paths) { archives=null; list.Items.Clear(); if (compress) Add(paths); else { foreach (var e in paths.SelectMany(ArchiveEngine.List)) list.Items.Add(e); archives=paths; } }
-        void Start() { var save=new SaveFileDialog{Filter="*.zip|*.zip"}; var open=new OpenFolderDialog(); if (archives==null?save.ShowDialog()==true:open.ShowDialog()==true) Run(archives==null?save.FileName:open.FolderName); }
+        void Start() { if (archives==null) { var d=new SaveFileDialog{Filter="*.zip|*.zip"}; if (d.ShowDialog()==true) Run(d.FileName); } else { var d=new OpenFolderDialog(); if (d.ShowDialog()==true) Run(d.FolderName); } }
         void Run(string target) { if (archives==null) ArchiveEngine.Compress(list.Items.Cast<ArchiveEntry>().Select(e=>e.Name).ToArray(),target); else foreach (var a in archives) ArchiveEngine.Extract(a,target); status.Text="已完成："+target; }
         public void IntegrationTest(string target, string report) { var result="OK"; try { Run(target); } catch(Exception ex) { result=ex.Message; } File.WriteAllText(report,result); Window.Close(); }
         public void CloseTest(string report) { var timer=Stopwatch.StartNew(); Window.Close(); File.WriteAllText(report,timer.ElapsedMilliseconds.ToString()); }
