@@ -71,7 +71,7 @@ namespace QuietZip
         public static int Run(string folder) {
             Directory.CreateDirectory(folder+"/docs/b"); Directory.SetCurrentDirectory(folder); string[] names={"a.txt","docs/b/c.bin"}; File.WriteAllText(names[0],"你好，世界"); File.WriteAllBytes(names[1],new byte[5000]);
             ArchiveEngine.Compress(new[]{names[0],"docs"},"test.zip"); var list=ArchiveEngine.List("test.zip"); ArchiveEngine.Extract("test.zip","out");
-            for (int i=0;i<2;i++) if (list.Length!=2 || list[i].Name!=names[i] || list[i].Size!=new FileInfo(names[i]).Length || !File.ReadAllBytes("out/"+names[i]).SequenceEqual(File.ReadAllBytes(names[i]))) throw new EngineException("自检失败："+names[i]);
+            for (int i=0;i<names.Length;i++) if (list.Length!=names.Length || list[i].Name!=names[i] || list[i].Size!=new FileInfo(names[i]).Length || !File.ReadAllBytes("out/"+names[i]).SequenceEqual(File.ReadAllBytes(names[i]))) throw new EngineException("自检失败："+names[i]);
             return 0;
         }
     }
