@@ -80,7 +80,7 @@ namespace QuietZip
         ListView list=new ListView(); TextBlock status=new TextBlock(); string[] archives;
         public MainController() {
             var view=new GridView(); list.View=view; string[] columns={"名称","Name","类型","Kind","大小","SizeText"};
-            for (int i=0;i<6;i+=2) view.Columns.Add(new GridViewColumn{Header=columns[i],DisplayMemberBinding=new Binding(columns[i+1])});
+            for (int i=0;i<columns.Length;i+=2) view.Columns.Add(new GridViewColumn{Header=columns[i],DisplayMemberBinding=new Binding(columns[i+1])});
             var bar=new StackPanel{Orientation=Orientation.Horizontal,Children={Tool("添加…",()=>{ var d=new OpenFileDialog{Multiselect=true}; if (d.ShowDialog()==true) Add(d.FileNames); }),
                 Tool("打开压缩包…",()=>{ var d=new OpenFileDialog{Filter="*.zip|*.zip"}; if (d.ShowDialog()==true) LoadShell(false,d.FileNames); }),Tool("开始…",Start)}};
             DockPanel.SetDock(bar,Dock.Top); DockPanel.SetDock(status,Dock.Bottom); Window=new Window{Title="轻简压缩",Width=640,Height=420,Content=new DockPanel{Children={bar,status,list}}};
